@@ -446,13 +446,7 @@ namespace Knight
 								else
 									B.Add(You("crush", true) + " " + victim.the_name + " beneath his horse. ", this, victim);
 								crushed_an_enemy = true;
-								// Crushing a peasant outside a keep, or anyone inside a
-								// non-hostile keep, counts as killing an innocent.
-								if (this == player && (victim.Is(ActorType.PEASANT) && M.current_keep == -1 || M.current_keep != -1 && !M.CurrentKeepIsHostile()))
-								{
-									M.innocents_killed++;
-								}
-								victim.Kill();
+								Slay(victim);
 							}
 							else
 							{
@@ -525,27 +519,7 @@ namespace Knight
 								if (victim.curhp <= 0)
 								{
 									victim_killed = true;
-									if (this == player && (victim.Is(ActorType.PEASANT) && M.current_keep == -1 || M.current_keep != -1 && !M.CurrentKeepIsHostile()))
-									{
-										M.innocents_killed++;
-									}
-                                    // Killing someone inside a peaceful keep turns it hostile for
-                                    // the rest of the game.
-                                    if (this == player && M.current_keep != -1 && !M.CurrentKeepIsHostile())
-                                    {
-                                        B.Add("The alarm is raised! \"We're under attack!\" ");
-                                        M.keeps_attacked++;
-                                        M.keep_is_hostile[M.current_keep] = true;
-                                        M.keep_visited[M.current_keep] = true;
-                                    }
-									victim.Kill();
-									if (victim == player)
-									{
-										B.Add("Auugh! ");
-										B.PrintAll();
-										Global.GAME_OVER = true;
-										Global.QUITTING = true;
-									}
+									Slay(victim);
 								}
 							}
 							else
@@ -616,6 +590,36 @@ namespace Knight
 				// Slowing is applied once for the whole move, however many creatures were hit.
 				if (crushed_an_enemy)
 					ride_vector = ride_vector.SlowedDown();
+			}
+		}
+
+		/// <summary>
+		/// A kill by this actor, whether by trampling, crushing, the sword or an arrow.
+		/// </summary>
+		public void Slay(Actor victim)
+		{
+			// Killing a peasant outside a keep, or anyone inside a non-hostile keep, counts as
+			// killing an innocent.
+			if (this == player && (victim.Is(ActorType.PEASANT) && M.current_keep == -1 || M.current_keep != -1 && !M.CurrentKeepIsHostile()))
+			{
+				M.innocents_killed++;
+			}
+            // Killing someone inside a peaceful keep turns it hostile for
+            // the rest of the game.
+            if (this == player && M.current_keep != -1 && !M.CurrentKeepIsHostile())
+            {
+                B.Add("The alarm is raised! \"We're under attack!\" ");
+                M.keeps_attacked++;
+                M.keep_is_hostile[M.current_keep] = true;
+                M.keep_visited[M.current_keep] = true;
+            }
+			victim.Kill();
+			if (victim == player)
+			{
+				B.Add("Auugh! ");
+				B.PrintAll();
+				Global.GAME_OVER = true;
+				Global.QUITTING = true;
 			}
 		}
 

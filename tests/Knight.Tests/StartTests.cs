@@ -1,0 +1,28 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+using Knight;
+using Utilities;
+
+namespace Knight.Tests
+{
+	public class StartTests
+	{
+		[Fact]
+		public void NewGameMakesFiveKeepsAndPlacesThePlayerAwayFromWalls()
+		{
+			Game g = Setup.NewGame();
+			Map m = PhysicalObject.M;
+			Assert.Equal(200, Global.ROWS);
+			for (int i = 0; i < 5; i++)
+			{
+				pos e = m.keep_entrance[i];
+				Assert.True(m.tile[e.row, e.col + 1].exit_to_keep == i);
+			}
+			Assert.Same(g.player, m.actor[g.player.row, g.player.col]);
+			Assert.DoesNotContain(g.player.TilesWithinDistance(2), t => t.type == TileType.WALL);
+			Assert.Contains(g.Q.list, e => e.target == g.player);
+		}
+	}
+}
