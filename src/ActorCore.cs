@@ -246,7 +246,7 @@ namespace Knight
 		public void InputHuman()
 		{
 			M.Draw();
-			Screen.WriteString(30, 0, new cstr(("Hit points: " + curhp + "/" + maxhp).PadRight(96), Color.Gray));
+			Screen.WriteString(30, 0, new cstr { s = ("Hit points: " + curhp + "/" + maxhp).PadRight(96), color = Color.Gray });
 			B.PrintAll();
 			while (true)
 			{

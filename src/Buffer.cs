@@ -68,7 +68,7 @@ namespace Knight
 				{
 					s += suffix;
 				}
-				Screen.WriteString(i, 0, new cstr(s.PadRight(96), Color.Gray));
+				Screen.WriteString(i, 0, new cstr { s = s.PadRight(96), color = Color.Gray });
 			}
 		}
 

@@ -14,13 +14,6 @@ namespace Knight
 		public char c;
 		public Color color;
 		public Color bgcolor;
-
-		public colorchar(char c, Color color)
-		{
-			this.c = c;
-			this.color = color;
-			bgcolor = Color.Black;
-		}
 	}
 
 	public struct cstr
@@ -28,13 +21,6 @@ namespace Knight
 		public string s;
 		public Color color;
 		public Color bgcolor;
-
-		public cstr(string s, Color color)
-		{
-			this.s = s;
-			this.color = color;
-			bgcolor = Color.Black;
-		}
 	}
 
 	/// <summary>
@@ -62,7 +48,7 @@ namespace Knight
 
 		public static colorchar BlankChar()
 		{
-			return new colorchar(' ', Color.Black);
+			return new colorchar { c = ' ', color = Color.Black, bgcolor = Color.Black };
 		}
 
 		public static void Blank()
@@ -107,7 +93,7 @@ namespace Knight
 			{
 				if (c + i >= 0 && c + i < 96)
 				{
-					WriteChar(r, c + i, new colorchar(s.s[i], s.color) { bgcolor = s.bgcolor });
+					WriteChar(r, c + i, new colorchar { c = s.s[i], color = s.color, bgcolor = s.bgcolor });
 				}
 			}
 		}

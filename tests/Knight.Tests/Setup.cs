@@ -13,14 +13,30 @@ namespace Knight.Tests
 	{
 		/// <summary>
 		/// Starts a new game in a folder of its own, so the saves of one test never reach another.
+		/// Keys are the characters of keys, read through standard input.
 		/// </summary>
-		public static Game NewGame(params string[] args)
+		public static Game NewGame(string keys = "", params string[] args)
 		{
 			string folder = Path.Combine(Path.GetTempPath(), "knight-tests", Guid.NewGuid().ToString());
 			Directory.CreateDirectory(folder);
 			Directory.SetCurrentDirectory(folder);
-			Console.SetIn(new StringReader(""));
+			Console.SetIn(new StringReader(keys));
+			Screen.GLMode = false;
 			return Game.NewGame(args);
+		}
+
+		/// <summary>
+		/// A new game whose outdoor map is then replaced by open ground walled at the border, with
+		/// the player alone at (r, c).
+		/// </summary>
+		public static Game Field(int r, int c, string keys = "")
+		{
+			Game g = NewGame(keys);
+			Global.UpdateAllRowsAndCols(200, 200);
+			PhysicalObject.M.InitLevel();
+			g.Q.ResetForNewLevel();
+			g.player.Move(r, c);
+			return g;
 		}
 	}
 }
