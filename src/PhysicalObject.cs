@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Utilities;
 
 namespace Knight
@@ -91,22 +92,32 @@ namespace Knight
 		}
 
 		/// <summary>
-		/// The straight line of cells from this object's own cell, which comes first, to (r, c).
+		/// A straight line of cells from this object's own cell, which comes first, to (r, c). Of
+		/// the lines that round the shorter axis to the nearest cell, down or up, the first with no
+		/// opaque tile between its ends is taken, else the nearest-cell line.
 		/// </summary>
 		public List<pos> GetBestLineOfEffectPositions(int r, int c)
 		{
-			List<pos> line = new List<pos>();
 			int dy = Math.Abs(r - row);
 			int dx = Math.Abs(c - col);
 			int steps = Math.Max(dy, dx);
-			for (int i = 0; i <= steps; i++)
+			List<pos> first = null;
+			foreach (int bias in new int[] { steps, 0, 2 * steps - 1 })
 			{
-				// Each step moves one cell on the longer axis and the nearest cell on the other.
-				int minor_row = steps == 0 ? 0 : (2 * i * dy + steps) / (2 * steps);
-				int minor_col = steps == 0 ? 0 : (2 * i * dx + steps) / (2 * steps);
-				line.Add(new pos(row + Math.Sign(r - row) * minor_row, col + Math.Sign(c - col) * minor_col));
+				List<pos> line = new List<pos>();
+				for (int i = 0; i <= steps; i++)
+				{
+					int minor_row = steps == 0 ? 0 : (2 * i * dy + bias) / (2 * steps);
+					int minor_col = steps == 0 ? 0 : (2 * i * dx + bias) / (2 * steps);
+					line.Add(new pos(row + Math.Sign(r - row) * minor_row, col + Math.Sign(c - col) * minor_col));
+				}
+				if (line.Skip(1).Take(steps - 1).All(x => x.BoundsCheck(M.tile) && !M.tile[x].opaque))
+				{
+					return line;
+				}
+				first = first ?? line;
 			}
-			return line;
+			return first;
 		}
 
 		public virtual bool IsBurning()
