@@ -101,16 +101,12 @@ namespace Knight
 		private static void WriteChar(int r, int c, colorchar ch)
 		{
 			colorchar old = memory[r, c];
-			if (old.c == ch.c && old.color == ch.color && old.bgcolor == ch.bgcolor)
-			{
-				return;
-			}
 			memory[r, c] = ch;
 			if (GLMode && !NoGLUpdate)
 			{
 				UpdateGLBuffer(r, c, r, c);
 			}
-			if (terminal)
+			if (terminal && (old.c != ch.c || old.color != ch.color || old.bgcolor != ch.bgcolor))
 			{
 				Console.SetCursorPosition(c, r);
 				Console.ForegroundColor = (ConsoleColor)ResolveColor(ch.color);

@@ -142,15 +142,7 @@ namespace Knight.Tests
 			g.player.Ride();
 			Screen.GLMode = false;
 			Assert.True(Global.GAME_OVER);
-			string shown = "";
-			for (int r = 0; r < 3; r++)
-			{
-				for (int c = 0; c < 96; c++)
-				{
-					shown += Game.gl.buffer[r, c].c;
-				}
-			}
-			return shown;
+			return Setup.ShownMessages();
 		}
 
 		[Fact]

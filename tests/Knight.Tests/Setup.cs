@@ -38,5 +38,22 @@ namespace Knight.Tests
 			g.player.Move(r, c);
 			return g;
 		}
+
+		/// <summary>
+		/// The three message rows as the GL window last had them; Screen.GLMode must be on while they
+		/// are written.
+		/// </summary>
+		public static string ShownMessages()
+		{
+			string shown = "";
+			for (int r = 0; r < 3; r++)
+			{
+				for (int c = 0; c < 96; c++)
+				{
+					shown += Game.gl.buffer[r, c].c;
+				}
+			}
+			return shown;
+		}
 	}
 }
