@@ -604,15 +604,15 @@ namespace Knight
 			{
 				M.innocents_killed++;
 			}
-            // Killing someone inside a peaceful keep turns it hostile for
-            // the rest of the game.
-            if (this == player && M.current_keep != -1 && !M.CurrentKeepIsHostile())
-            {
-                B.Add("The alarm is raised! \"We're under attack!\" ");
-                M.keeps_attacked++;
-                M.keep_is_hostile[M.current_keep] = true;
-                M.keep_visited[M.current_keep] = true;
-            }
+			// Killing someone inside a peaceful keep turns it hostile for
+			// the rest of the game.
+			if (this == player && M.current_keep != -1 && !M.CurrentKeepIsHostile())
+			{
+				B.Add("The alarm is raised! \"We're under attack!\" ");
+				M.keeps_attacked++;
+				M.keep_is_hostile[M.current_keep] = true;
+				M.keep_visited[M.current_keep] = true;
+			}
 			victim.Kill();
 			if (victim == player)
 			{

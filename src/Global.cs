@@ -56,7 +56,8 @@ namespace Knight
 			Screen.CursorVisible = true;
 			if (!Console.IsOutputRedirected)
 			{
-				Console.SetCursorPosition(0, 31);
+				Console.SetCursorPosition(0, 30);
+				Console.WriteLine();
 			}
 		}
 
