@@ -23,6 +23,12 @@ namespace Knight.Tests
 			Assert.Same(g.player, m.actor[g.player.row, g.player.col]);
 			Assert.DoesNotContain(g.player.TilesWithinDistance(2), t => t.type == TileType.WALL);
 			Assert.Contains(g.Q.list, e => e.target == g.player);
+			// Saves left by a game before are removed by the next one, which makes a new map.
+			File.WriteAllText("keep21.sav", "");
+			m.SaveTiles("overworld.sav");
+			Game.NewGame(new string[0]);
+			Assert.False(File.Exists("keep21.sav") || File.Exists("overworld.sav"));
+			Assert.NotSame(m, PhysicalObject.M);
 		}
 	}
 }
