@@ -111,7 +111,9 @@ namespace Knight
 				Console.SetCursorPosition(c, r);
 				Console.ForegroundColor = (ConsoleColor)ResolveColor(ch.color);
 				Console.BackgroundColor = (ConsoleColor)ResolveColor(ch.bgcolor);
-				Console.Write(ch.c);
+				// A remembered cell with nothing in memory holds '\0', which a terminal would not
+				// draw over the old character.
+				Console.Write(ch.c == '\0' ? ' ' : ch.c);
 			}
 		}
 
