@@ -39,10 +39,8 @@ namespace Knight.Tests
 		[Fact]
 		public void TilesComeRingByRing()
 		{
-			Game g = Setup.NewGame();
-			Global.UpdateAllRowsAndCols(10, 10);
+			Game g = Setup.Field(1, 1, "", 10, 10);
 			Map m = PhysicalObject.M;
-			m.InitLevel();
 			for (int r = 0; r < 10; r++)
 			{
 				Tile.Create(TileType.WALL, r, 5).solid_rock = true;
@@ -69,11 +67,8 @@ namespace Knight.Tests
 		[Fact]
 		public void TheSafetyMapFallsAwayFromTheSources()
 		{
-			Game g = Setup.NewGame();
-			Global.UpdateAllRowsAndCols(7, 7);
+			Game g = Setup.Field(3, 3, "", 7, 7);
 			Map m = PhysicalObject.M;
-			m.InitLevel();
-			g.player.Move(3, 3);
 			m.UpdateSafetyMap(g.player);
 			Assert.Equal(U.DijkstraMin, m.safetymap[3, 3]);
 			Assert.Equal(U.DijkstraMin, m.safetymap[0, 3]);

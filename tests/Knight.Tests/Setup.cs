@@ -26,13 +26,13 @@ namespace Knight.Tests
 		}
 
 		/// <summary>
-		/// A new game whose outdoor map is then replaced by open ground walled at the border, with
-		/// the player alone at (r, c).
+		/// A new game whose outdoor map is then replaced by open ground walled at the border, rows by
+		/// cols, with the player alone at (r, c).
 		/// </summary>
-		public static Game Field(int r, int c, string keys = "")
+		public static Game Field(int r, int c, string keys = "", int rows = 200, int cols = 200)
 		{
 			Game g = NewGame(keys);
-			Global.UpdateAllRowsAndCols(200, 200);
+			Global.UpdateAllRowsAndCols(rows, cols);
 			PhysicalObject.M.InitLevel();
 			g.Q.ResetForNewLevel();
 			g.player.Move(r, c);
