@@ -89,27 +89,27 @@ namespace Knight
 		/// </summary>
 		public void Move(int r, int c)
 		{
-			int radius = LightRadius();
-			if (p.BoundsCheck(M.actor) && M.actor[row, col] == this)
-			{
-				M.actor[row, col] = null;
-				UpdateRadius(radius, 0);
-			}
+			LeaveCell();
 			row = r;
 			col = c;
 			M.actor[r, c] = this;
-			UpdateRadius(0, radius);
+			UpdateRadius(0, LightRadius());
 		}
 
 		public void Kill()
+		{
+			LeaveCell();
+			Q.KillEvents(this, EventType.ANY_EVENT);
+			M.RemoveTargets(this);
+		}
+
+		private void LeaveCell()
 		{
 			if (p.BoundsCheck(M.actor) && M.actor[row, col] == this)
 			{
 				M.actor[row, col] = null;
 				UpdateRadius(LightRadius(), 0);
 			}
-			Q.KillEvents(this, EventType.ANY_EVENT);
-			M.RemoveTargets(this);
 		}
 
 		public void ResetForNewLevel()
