@@ -123,15 +123,7 @@ namespace Knight
 		/// </summary>
 		public bool CanSee(int r, int c)
 		{
-			List<pos> line = GetBestLineOfEffectPositions(r, c);
-			for (int i = 1; i < line.Count - 1; i++)
-			{
-				if (M.tile[line[i]].opaque)
-				{
-					return false;
-				}
-			}
-			return true;
+			return NothingOpaqueBetween(GetBestLineOfEffectPositions(r, c));
 		}
 
 		public bool CanSee(PhysicalObject o)

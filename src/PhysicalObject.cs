@@ -111,13 +111,21 @@ namespace Knight
 					int minor_col = steps == 0 ? 0 : (2 * i * dx + bias) / (2 * steps);
 					line.Add(new pos(row + Math.Sign(r - row) * minor_row, col + Math.Sign(c - col) * minor_col));
 				}
-				if (line.Skip(1).Take(steps - 1).All(x => x.BoundsCheck(M.tile) && !M.tile[x].opaque))
+				if (NothingOpaqueBetween(line))
 				{
 					return line;
 				}
 				first = first ?? line;
 			}
 			return first;
+		}
+
+		/// <summary>
+		/// True when every cell of line but its two ends lies on the map and is not opaque.
+		/// </summary>
+		public static bool NothingOpaqueBetween(List<pos> line)
+		{
+			return line.Skip(1).Take(line.Count - 2).All(x => x.BoundsCheck(M.tile) && !M.tile[x].opaque);
 		}
 
 		public virtual bool IsBurning()
