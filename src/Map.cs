@@ -2284,9 +2284,9 @@ namespace Knight
 					}
 				}
 			}
-			// Distance from wall tiles. The player starts on a random cell at least 3 from any
-			// wall when one exists. Otherwise it starts on a random passable empty cell with no
-			// trap next to it, tried without limit.
+			// Distance from wall tiles. The player starts on a random passable empty cell at least
+			// 3 from any wall when one exists. Otherwise it starts on a random passable empty cell
+			// with no trap next to it, tried without limit.
 			PosArray<int> walldist = U.GetDijkstraMap(tile, x => !x.BoundsCheck(tile),
 				x => x.BoundsCheck(tile) && tile[x].type == TileType.WALL);
 			List<Tile> wallpositions = new List<Tile>();
@@ -2294,7 +2294,7 @@ namespace Knight
 			{
 				for (int c = 0; c < COLS; c++)
 				{
-					if (walldist[r, c] >= 3)
+					if (walldist[r, c] >= 3 && tile[r, c].passable && actor[r, c] == null)
 					{
 						wallpositions.Add(tile[r, c]);
 					}
@@ -2863,7 +2863,7 @@ namespace Knight
 									}
 									foreach (pos p1 in extras)
 									{
-										allowed_cells[p1] = true;
+										new_vine[p1] = true;
 									}
 									for (int r = 1; r < ROWS - 1; r++)
 									{

@@ -29,6 +29,17 @@ namespace Knight.Tests
 			Game.NewGame(new string[0]);
 			Assert.False(File.Exists("keep21.sav") || File.Exists("overworld.sav"));
 			Assert.NotSame(m, PhysicalObject.M);
+			// A level whose only cells far from walls are statues puts the player on open ground.
+			g = Setup.Field(1, 1, "", 7, 40);
+			for (int c = 3; c < 37; c++)
+			{
+				Tile.Create(TileType.STATUE, 3, c);
+			}
+			PhysicalObject.M.SaveTiles("statues.sav");
+			PhysicalObject.M.current_keep = 0;
+			PhysicalObject.M.current_keep_level = 1;
+			PhysicalObject.M.GenerateLevel("statues.sav");
+			Assert.True(PhysicalObject.M.tile[g.player.row, g.player.col].passable);
 		}
 	}
 }
