@@ -21,9 +21,7 @@ namespace Knight
 		{
 			Item i = new Item();
 			i.type = type;
-			i.name = "potion of " + type.ToString().ToLower();
-			i.the_name = "the " + i.name;
-			i.a_name = "a " + i.name;
+			i.SetName("potion of " + type.ToString().ToLower());
 			i.symbol = '!';
 			i.color = new Color[] { Color.Red, Color.Cyan, Color.Magenta }[(int)type];
 			i.row = r;

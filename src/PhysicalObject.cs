@@ -54,6 +54,13 @@ namespace Knight
 			}
 		}
 
+		public void SetName(string new_name)
+		{
+			name = new_name;
+			the_name = "the " + new_name;
+			a_name = "a " + new_name;
+		}
+
 		public int DistanceFrom(PhysicalObject o)
 		{
 			return DistanceFrom(o.p);

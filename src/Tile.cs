@@ -100,13 +100,6 @@ namespace Knight
 			return new List<TileType>() { TileType.FIRE_TRAP, TileType.ALARM_TRAP, TileType.TELEPORT_TRAP }.Random();
 		}
 
-		public void SetName(string new_name)
-		{
-			name = new_name;
-			the_name = "the " + new_name;
-			a_name = "a " + new_name;
-		}
-
 		public bool Is(params TileType[] types)
 		{
 			return types.Contains(type);
