@@ -24,6 +24,16 @@ namespace Knight.Tests
 			g.player.Ride();
 		}
 
+		/// <summary>
+		/// Rides from the courtyard's arrival spot back out through its gate.
+		/// </summary>
+		private static void RideOut(Game g)
+		{
+			PhysicalObject.M.actor[13, 5]?.Kill();
+			g.player.ride_vector = new pos(0, -1);
+			g.player.Ride();
+		}
+
 		private static string Symbols()
 		{
 			return string.Concat(PhysicalObject.M.AllTiles().Select(t => t.symbol));
@@ -41,9 +51,7 @@ namespace Knight.Tests
 			Assert.Equal(new pos(13, 6), g.player.p);
 			Assert.True(g.player.IsMounted());
 			string courtyard = Symbols();
-			m.actor[13, 5]?.Kill();
-			g.player.ride_vector = new pos(0, -1);
-			g.player.Ride();
+			RideOut(g);
 			Assert.True(File.Exists("keep30.sav"));
 			Assert.Equal(-1, m.current_keep);
 			Assert.Equal(m.keep_entrance[3], g.player.p);
@@ -108,9 +116,7 @@ namespace Knight.Tests
 			RideIntoKeep(g, 1);
 			m.keep_is_hostile[1] = m.keep_is_hostile[2] = true;
 			m.keep_visited[1] = m.keep_visited[2] = true;
-			m.actor[13, 5]?.Kill();
-			g.player.ride_vector = new pos(0, -1);
-			g.player.Ride();
+			RideOut(g);
 			Event spawn = g.Q.list.Single(e => e.type == EventType.SPAWN_KNIGHTS);
 			Assert.InRange(spawn.time - g.Q.turn, 300, 600);
 			spawn.Execute();
@@ -137,9 +143,7 @@ namespace Knight.Tests
 			m.innocents_killed = innocents;
 			m.keeps_attacked = attacked;
 			Screen.GLMode = true;
-			m.actor[13, 5]?.Kill();
-			g.player.ride_vector = new pos(0, -1);
-			g.player.Ride();
+			RideOut(g);
 			Screen.GLMode = false;
 			Assert.True(Global.GAME_OVER);
 			return Setup.ShownMessages();

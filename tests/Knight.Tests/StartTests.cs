@@ -31,15 +31,16 @@ namespace Knight.Tests
 			Assert.NotSame(m, PhysicalObject.M);
 			// A level whose only cells far from walls are statues puts the player on open ground.
 			g = Setup.Field(1, 1, "", 7, 40);
+			m = PhysicalObject.M;
 			for (int c = 3; c < 37; c++)
 			{
 				Tile.Create(TileType.STATUE, 3, c);
 			}
-			PhysicalObject.M.SaveTiles("statues.sav");
-			PhysicalObject.M.current_keep = 0;
-			PhysicalObject.M.current_keep_level = 1;
-			PhysicalObject.M.GenerateLevel("statues.sav");
-			Assert.True(PhysicalObject.M.tile[g.player.row, g.player.col].passable);
+			m.SaveTiles("statues.sav");
+			m.current_keep = 0;
+			m.current_keep_level = 1;
+			m.GenerateLevel("statues.sav");
+			Assert.True(m.tile[g.player.row, g.player.col].passable);
 		}
 	}
 }
