@@ -658,8 +658,7 @@ namespace Knight
 				{
 					// Fields are read in exactly the order SaveTiles writes them, with no header
 					// or size. A file saved with different ROWS or COLS reads wrongly.
-					int i = br.ReadInt32();
-					Tile t = Tile.Create((TileType)i, r, c);
+					Tile t = Tile.Create((TileType)br.ReadInt32(), r, c);
 					t.passable = br.ReadBoolean(); t.jumpable = br.ReadBoolean();  t.opaque = br.ReadBoolean(); t.SetName(br.ReadString()); t.symbol = br.ReadChar(); t.color = (Color)br.ReadInt32();
 					t.seen = br.ReadBoolean(); t.direction_exited = br.ReadInt32(); t.exit_to_keep = br.ReadInt32(); t.exit_to_keep_level = br.ReadInt32();
 					// Stair exits read from the file are replaced. Outdoors they lead to keep 0,
@@ -1038,7 +1037,6 @@ namespace Knight
 			}
 			for (int i = 0; i < group_size; i++)
 			{
-				ActorType local_type = type;
 				if (i == 0)
 				{
 					for (int j = 0; j < 1999; j++)
@@ -1060,7 +1058,7 @@ namespace Knight
 						}
 						if (ok && tile[r, c].passable && actor[r, c] == null)
 						{
-							a = Actor.Create(local_type, r, c);
+							a = Actor.Create(type, r, c);
 							if (group_size > 1)
 							{
 								list.Add(tile[r, c]);
@@ -1125,7 +1123,7 @@ namespace Knight
 							if (in_range.Count > 0)
 							{
 								t = in_range.Random();
-								a = Actor.Create(local_type, t.row, t.col);
+								a = Actor.Create(type, t.row, t.col);
 								list.Add(t);
 								group_list.Add(a);
 								a.group = group_list;
@@ -1752,14 +1750,14 @@ namespace Knight
 						{
 							case ' ':
 								{
-									Tile w1 = Tile.Create(TileType.WALL, row, col);
-									Tile w2 = Tile.Create(TileType.WALL, (ROWS - 1) - row, col);
+									Tile.Create(TileType.WALL, row, col);
+									Tile.Create(TileType.WALL, (ROWS - 1) - row, col);
 								}
 								break;
 							case '#':
 								{
-									Tile w1 = Tile.Create(TileType.WALL, row, col);
-									Tile w2 = Tile.Create(TileType.WALL, (ROWS - 1) - row, col);
+									Tile.Create(TileType.WALL, row, col);
+									Tile.Create(TileType.WALL, (ROWS - 1) - row, col);
 								}
 								break;
 							case '.':
@@ -2072,8 +2070,7 @@ namespace Knight
 									}
 								case CellType.Trap:
 									{
-										TileType tt = Tile.RandomTrap();
-										Tile.Create(tt, r, c);
+										Tile.Create(Tile.RandomTrap(), r, c);
 										if (tile[r, c].IsTrap())
 										{
 											tile[r, c].name = "floor";
@@ -2264,8 +2261,7 @@ namespace Knight
 			}
 			for (int i = mobs_to_gen; i > 0; i--)
 			{
-				ActorType type = MobType();
-				Actor m = SpawnMob(type);
+				SpawnMob(MobType());
 			}
 			foreach (pos p in vine_spot_markers)
 			{
@@ -2438,11 +2434,11 @@ namespace Knight
 				Actor.Create(ActorType.SOLDIER, ROWS - 3, COLS - 3);
 				for (int i = R.Between(20, 30); i > 0; i--)
 				{
-					Actor aa = SpawnMob(ActorType.PEASANT);
+					SpawnMob(ActorType.PEASANT);
 				}
 				for (int i = R.Between(0, 2); i > 0; i--)
 				{
-					Actor aa = SpawnMob(ActorType.KNIGHT);
+					SpawnMob(ActorType.KNIGHT);
 				}
 			}
 		}
