@@ -565,9 +565,9 @@ namespace Knight
 					{
 						int cost = map[i, j];
 						bool ok = true;
-						for (int r = -1; r <= 1 && ok != false; r++)
+						for (int r = -1; r <= 1 && ok; r++)
 						{
-							for (int c = -1; c <= 1 && ok != false; c++)
+							for (int c = -1; c <= 1 && ok; c++)
 							{
 								if (i + r < 0 || i + r >= height || j + c < 0 || j + c >= width)
 								{
@@ -1213,7 +1213,7 @@ namespace Knight
 				bool ok = true;
 				int num_rows = 13;
 				int full_length_cols = 21;
-				for (int r = 0; r < num_rows && ok != false; r++)
+				for (int r = 0; r < num_rows && ok; r++)
 				{
 					for (int c = 0; c < full_length_cols + 4; c++)
 					{
@@ -1275,7 +1275,7 @@ namespace Knight
 				bool ok = true;
 				int num_rows = 5;
 				int full_length_cols = 5;
-				for (int r = 0; r < num_rows && ok != false; r++)
+				for (int r = 0; r < num_rows && ok; r++)
 				{
 					for (int c = 0; c < full_length_cols; c++)
 					{
@@ -2446,10 +2446,9 @@ namespace Knight
 		public void GenerateFloorTypes(PosArray<CellType> map)
 		{
 			List<FloorType> floor_types = new List<FloorType>();
-			int[] chances = null;
 			// One entry per FloorType, in enum order. A chance n means 1 in n, and 0 means never.
 			// The draw repeats until at least one kind is picked.
-			chances = new int[] { 2, 2, 7, 0, 0, 30, 0 };
+			int[] chances = new int[] { 2, 2, 7, 0, 0, 30, 0 };
 			foreach (FloorType f in Enum.GetValues(typeof(FloorType)))
 			{
 				floor_types.Add(f);
@@ -2602,11 +2601,10 @@ namespace Knight
 			{
 				possible_features.Add(f);
 			}
-			int[] chances = null;
 			// Both arrays follow DungeonFeature order, and negate_chance is indexed by the
 			// feature's int value. Only the last six chances are non-zero, so three features can
 			// always be chosen.
-			chances = new int[] { 0, 0, 0, 0, 0, 0, 0, 0, 15, 3, 3, 4, 4, 4 };
+			int[] chances = new int[] { 0, 0, 0, 0, 0, 0, 0, 0, 15, 3, 3, 4, 4, 4 };
 			int[] negate_chance = new int[] { 95, 20, 10, 60, 30, 25, 70, 50, 60, 35, 15, 10, 10, 20 };
 			List<DungeonFeature> chosen_features = new List<DungeonFeature>();
 			while (chosen_features.Count < 3)
