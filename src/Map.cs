@@ -1742,10 +1742,10 @@ namespace Knight
 			{
 				for (int row = 0; row < 11; row++)
 				{
-					for (int colo = 0; colo < cols_per_floor[level]; colo++)
+					for (int plan_col = 0; plan_col < cols_per_floor[level]; plan_col++)
 					{
-						int col = colo + start_cols[level];
-						char symb = plans[level][row][colo];
+						int col = plan_col + start_cols[level];
+						char symb = plans[level][row][plan_col];
 						switch (symb)
 						{
 							case ' ':
