@@ -250,24 +250,20 @@ namespace Knight
             attrs[AttrType.SWORD_ATTACK_DIR] = 0;
 			attrs[AttrType.DIRECTION_OF_PREVIOUS_TILE] = 0;
 			attrs[AttrType.COOLDOWN_1] = 0;
-			bool continue_player_cfist = false;
 			pos old_pos = p;
 			if (HasAttr(AttrType.IN_COMBAT))
 				attrs[AttrType.IN_COMBAT] = 0;
-			if (!continue_player_cfist)
+			if (type == ActorType.PLAYER)
 			{
-				if (type == ActorType.PLAYER)
-				{
 #region Player Input
-					InputHuman();
-                    M.CheckForScreenShift(this);
-                    MouseUI.IgnoreMouseMovement = true;
+				InputHuman();
+                M.CheckForScreenShift(this);
+                MouseUI.IgnoreMouseMovement = true;
 #endregion
-				}
-				else
-				{
-					InputAI();
-				}
+			}
+			else
+			{
+				InputAI();
 			}
 			attrs[AttrType.COOLDOWN_2] = 0;
 
