@@ -469,9 +469,9 @@ namespace Knight
 			// The rescan starts from every local minimum and lowers any cell whose value exceeds a
 			// neighbour's value plus the cost of stepping into it. Values only drop.
 			UpdateDijkstraMap(map, get_cost);
-			foreach (PhysicalObject i in sources)
+			foreach (PhysicalObject source in sources)
 			{
-				foreach (pos p in i.PositionsAtDistance(1))
+				foreach (pos p in source.PositionsAtDistance(1))
 				{
 					if (map[p] != U.DijkstraMax && map[p] != U.DijkstraMin)
 					{
@@ -2273,8 +2273,8 @@ namespace Knight
 					// ends.
 					List<pos> list = U.PositionsAtDistance(p, 1, true);
 					pos newpos = list.Random();
-					Actor g = Actor.Create(ActorType.BRIGAND_ARCHER, newpos.row, newpos.col);
-					if (g == null)
+					Actor archer = Actor.Create(ActorType.BRIGAND_ARCHER, newpos.row, newpos.col);
+					if (archer == null)
 					{
 						i++;
 					}
@@ -2285,20 +2285,20 @@ namespace Knight
 			// with no trap next to it, tried without limit.
 			PosArray<int> walldist = U.GetDijkstraMap(tile, x => !x.BoundsCheck(tile),
 				x => x.BoundsCheck(tile) && tile[x].type == TileType.WALL);
-			List<Tile> wallpositions = new List<Tile>();
+			List<Tile> far_from_walls = new List<Tile>();
 			for (int r = 0; r < ROWS; r++)
 			{
 				for (int c = 0; c < COLS; c++)
 				{
 					if (walldist[r, c] >= 3 && tile[r, c].passable && actor[r, c] == null)
 					{
-						wallpositions.Add(tile[r, c]);
+						far_from_walls.Add(tile[r, c]);
 					}
 				}
 			}
-			if (wallpositions.Count > 0)
+			if (far_from_walls.Count > 0)
 			{
-				Tile t = wallpositions.Random();
+				Tile t = far_from_walls.Random();
 				int light = player.light_radius;
 				int burning = player.attrs[AttrType.BURNING];
 				int shining = player.attrs[AttrType.SHINING];
