@@ -552,7 +552,7 @@ namespace Knight
 						// next Input.
 						foreach(Actor a in ActorsAtDistance(1))
 							if (a.HasSword() && !a.IsMounted() && !a.HasAttr(AttrType.COOLDOWN_1))
-								if (M.CurrentKeepIsHostile() || a.HasAttr(AttrType.HOSTILE) || a.Is(ActorType.BRIGAND, ActorType.MOUNTED_BRIGAND))
+								if (a.IsHostile())
 								{
 									a.SwordAttack(this);
 									a.attrs[AttrType.COOLDOWN_1] = 1;
